@@ -1,0 +1,17 @@
+using Microsoft.Extensions.Hosting;
+
+namespace Stingray.Analytics.Server.Persistence;
+
+/// <summary>
+/// The host awaits StartAsync during startup. The app starts only after migrations finish, and
+/// startup fails if they throw.
+/// </summary>
+internal sealed class AnalyticsStorageInitializer(IServiceProvider services) : IHostedService
+{
+    private readonly IServiceProvider _services = services;
+
+    public Task StartAsync(CancellationToken cancellationToken)
+        => _services.MigrateStingrayAnalyticsAsync(cancellationToken);
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+}
