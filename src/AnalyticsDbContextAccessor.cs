@@ -10,3 +10,8 @@ internal sealed class AnalyticsDbContextAccessor<TDbContext>(TDbContext context)
 {
     public DbContext Context { get; } = context;
 }
+
+public interface IAnalyticsDbContextAccessor
+{
+    DbContext Context { get; }
+}

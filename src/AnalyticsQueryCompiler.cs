@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Stingray.Analytics.Contracts;
@@ -314,14 +315,14 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
         }
         var column = ResolveColumn(filter.Field, aliases);
         var expression = FieldSql(filter.Field.TableAlias, column.Name);
-        if (filter.Operator == AnalyticsFilterOperator.IsEmpty)
+        if (filter.Operator == AnalyticsFilterOperator.IsNull)
         {
             // GUID columns are excluded from the empty-string test because comparing them with ''
             // is not a valid conversion.
             return column.FieldType == AnalyticsFieldType.Text && !AnalyticsSqlDialect.IsGuid(column.DatabaseType)
                 ? $"({expression} IS NULL OR {expression} = {_dialect.UnicodePrefix}'')" : $"{expression} IS NULL";
         }
-        if (filter.Operator == AnalyticsFilterOperator.HasValue)
+        if (filter.Operator == AnalyticsFilterOperator.IsNotNull)
         {
             return column.FieldType == AnalyticsFieldType.Text && !AnalyticsSqlDialect.IsGuid(column.DatabaseType)
                 ? $"({expression} IS NOT NULL AND {expression} <> {_dialect.UnicodePrefix}'')" : $"{expression} IS NOT NULL";
@@ -458,6 +459,36 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
     [GeneratedRegex("^[A-Za-z][A-Za-z0-9_]{0,31}$")]
     private static partial Regex AliasPattern();
 
+    /// <summary>
+    /// Parses filter text as the column's database type, with the invariant culture, so the value
+    /// is sent as a typed parameter.
+    /// </summary>
+    internal static object ConvertFilterValue(string value, AnalyticsColumn column)
+    {
+        var culture = CultureInfo.InvariantCulture;
+        object? converted = column.DatabaseType.ToLowerInvariant() switch
+        {
+            "uniqueidentifier" or "uuid" => Guid.TryParse(value, out var guid) ? guid : null,
+            "bit" or "bool" or "boolean" => bool.TryParse(value, out var flag) ? flag : null,
+            "tinyint" => byte.TryParse(value, NumberStyles.Integer, culture, out var tiny) ? tiny : null,
+            "smallint" or "int2" => short.TryParse(value, NumberStyles.Integer, culture, out var small) ? small : null,
+            "int" or "integer" or "int4" => int.TryParse(value, NumberStyles.Integer, culture, out var whole) ? whole : null,
+            "bigint" or "int8" => long.TryParse(value, NumberStyles.Integer, culture, out var big) ? big : null,
+            "decimal" or "numeric" or "money" or "smallmoney" =>
+                decimal.TryParse(value, NumberStyles.Float, culture, out var exact) ? exact : null,
+            "float" or "float8" or "double precision" =>
+                double.TryParse(value, NumberStyles.Float, culture, out var real) && double.IsFinite(real) ? real : null,
+            "real" or "float4" => float.TryParse(value, NumberStyles.Float, culture, out var single) && float.IsFinite(single) ? single : null,
+            "date" or "datetime" or "datetime2" or "smalldatetime" or "timestamp" =>
+                DateTime.TryParse(value, culture, DateTimeStyles.RoundtripKind, out var date) ? date : null,
+            "datetimeoffset" or "timestamptz" =>
+                DateTimeOffset.TryParse(value, culture, DateTimeStyles.AssumeUniversal, out var instant) ? instant.ToUniversalTime() : null,
+            "time" => TimeSpan.TryParse(value, culture, out var time) ? time : null,
+            _ => value
+        };
+        return converted ?? throw new AnalyticsValidationException($"'{value}' is not a valid value for '{column.DisplayName}'.");
+    }
+
     private string? BuildReferenceLabelSql(AnalyticsColumn column, string fieldSql,
         Dictionary<string, AnalyticsTable> aliases, List<CompiledAnalyticsParameter> parameters,
         ref string sourceSql, IReadOnlyList<AnalyticsReferenceValue>? values, bool arabic)
@@ -470,7 +501,7 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
         ReferenceLabels.Validate(label, catalog, options,
             label.Kind == AnalyticsReferenceLabelKind.Provider && values != null ? [label.ProviderKey!] : []);
         var castFieldSql = _dialect.Text(fieldSql, true);
-        if (label.Kind != AnalyticsReferenceLabelKind.Table)
+        if (label.Kind != AnalyticsReferenceLabelKind.Lookup)
         {
             // Caller-supplied values take precedence over those stored on the label.
             values ??= label.Values;

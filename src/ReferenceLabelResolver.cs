@@ -19,12 +19,12 @@ internal sealed class ReferenceLabelResolver(
         CancellationToken ct)
     {
         ReferenceLabels.Validate(mapping, catalog, options, providers.Select(p => p.Key));
-        if (mapping.Kind == AnalyticsReferenceLabelKind.KeyOnly)
+        if (mapping.Kind == AnalyticsReferenceLabelKind.Lookup)
         {
             return null;
         }
 
-        if (mapping.Kind == AnalyticsReferenceLabelKind.Static)
+        if (mapping.Kind == AnalyticsReferenceLabelKind.StaticList)
         {
             return mapping.Values;
         }
@@ -62,7 +62,7 @@ internal sealed class ReferenceLabelResolver(
         var selections = query.Selections.Count == 0
             ? ReferenceLabels.Table(catalog, query.Source.Table).Columns
                 .Take(8)
-                .Select(c => new AnalyticsSelection(new AnalyticsFieldRef(query.Source.Alias, c.Name), AnalyticsCalculation.Column, c.DisplayName))
+                .Select(c => new AnalyticsSelection(new AnalyticsFieldRef(query.Source.Alias, c.Name), AnalyticsCalculation.None, c.DisplayName))
                 .ToList()
             : query.Selections;
         var columns = frame.Columns.ToList();
@@ -71,7 +71,7 @@ internal sealed class ReferenceLabelResolver(
         for (var index = 0; index < Math.Min(selections.Count, columns.Count); index++)
         {
             var selection = selections[index];
-            if (selection.Calculation != AnalyticsCalculation.Column || selection.Field is null)
+            if (selection.Calculation != AnalyticsCalculation.None || selection.Field is null)
             {
                 continue;
             }
@@ -83,7 +83,8 @@ internal sealed class ReferenceLabelResolver(
                 continue;
             }
 
-            var keys = frame.Rows.Where(r => index < r.Count).Select(r => ReferenceLabels.Raw(r[index])).Distinct().ToList();
+            // NULL cells have no value to label, so they are left out of the keys.
+            var keys = frame.Rows.Where(r => index < r.Count && r[index] is not null).Select(r => ReferenceLabels.Raw(r[index])).Distinct().ToList();
             var labels = new Dictionary<string, string>(StringComparer.Ordinal);
             var providerValues = await ValuesAsync(mapping, column, ct);
             if (providerValues is not null)

@@ -42,7 +42,7 @@ internal static class ReferenceLabels
         if (mapping is null || !Enum.IsDefined(mapping.Kind) || mapping.Scope is null || mapping.Values is null || mapping.DisplayName?.Length > 200)
             throw new AnalyticsValidationException("The reference label configuration is invalid.");
         var source = Column(Table(catalog, mapping.SourceTable), mapping.SourceColumn);
-        if (source.FieldType == AnalyticsFieldType.Blob) throw new AnalyticsValidationException("This field cannot use reference labels.");
+        if (source.FieldType == AnalyticsFieldType.Bytes) throw new AnalyticsValidationException("This field cannot use reference labels.");
         if (mapping.Kind == AnalyticsReferenceLabelKind.Lookup)
         {
             // A null LookupTable fails inside Table, because its predicate matches no table for a
@@ -52,8 +52,8 @@ internal static class ReferenceLabels
             // the database type is a GUID.
             if (key.FieldType != source.FieldType || AnalyticsSqlDialect.IsGuid(key.DatabaseType) != AnalyticsSqlDialect.IsGuid(source.DatabaseType))
                 throw new AnalyticsValidationException("Reference key and source field types must match.");
-            if (Column(lookup, mapping.LabelColumn).FieldType != AnalyticsFieldType.String ||
-                (mapping.LabelColumnAr is not null && Column(lookup, mapping.LabelColumnAr).FieldType != AnalyticsFieldType.String))
+            if (Column(lookup, mapping.LabelColumn).FieldType != AnalyticsFieldType.Text ||
+                (mapping.LabelColumnAr is not null && Column(lookup, mapping.LabelColumnAr).FieldType != AnalyticsFieldType.Text))
                 throw new AnalyticsValidationException("Display columns must contain text.");
             if (mapping.Scope.Count > 8 || mapping.Scope.Any(s => s is null || s.Value is null || s.Value.Length > 2000) || mapping.Scope.Select(s => s.Column).Distinct(StringComparer.OrdinalIgnoreCase).Count() != mapping.Scope.Count)
                 throw new AnalyticsValidationException("Use at most eight distinct scope conditions.");
@@ -73,7 +73,7 @@ internal static class ReferenceLabels
             // Each batch of 100 values is compiled as an IN filter on the source column, so the
             // values are checked against that column's type.
             foreach (var chunk in mapping.Values.Chunk(100))
-                new AnalyticsQueryCompiler(catalog, options, null).Compile(new AnalyticsQuery { Source = new AnalyticsQueryTable(mapping.SourceTable, "source"), Filters = [new(new("source", source.Name), AnalyticsFilterOperator.In, null, chunk.Select(v => v.Value).ToList())] });
+                new AnalyticsQueryCompiler(catalog, options, null).Compile(new AnalyticsQuery { Source = new AnalyticsQueryTable(mapping.SourceTable, "source"), Filters = [new(new("source", source.Name), AnalyticsFilterOperator.IsAnyOf, null, chunk.Select(v => v.Value).ToList())] });
         }
         else if (string.IsNullOrWhiteSpace(mapping.ProviderKey) || !providers.Contains(mapping.ProviderKey, StringComparer.OrdinalIgnoreCase))
             throw new AnalyticsValidationException("Choose a registered reference value provider.");
@@ -88,9 +88,9 @@ internal static class ReferenceLabels
     internal static AnalyticsQuery LookupQuery(AnalyticsReferenceLabel mapping, List<string> keys, int limit) => new()
     {
         Source = new(mapping.LookupTable!, "reference"),
-        Selections = [new(new("reference", mapping.KeyColumn), Label: "Key"), new(new("reference", mapping.LabelColumn), Label: "Label"), new(new("reference", mapping.LabelColumnAr ?? mapping.LabelColumn), Label: "LabelAr")],
+        Selections = [new(new("reference", mapping.KeyColumn), Name: "Key"), new(new("reference", mapping.LabelColumn), Name: "Label"), new(new("reference", mapping.LabelColumnAr ?? mapping.LabelColumn), Name: "LabelAr")],
         Filters = [.. mapping.Scope.Select(s => new AnalyticsFilter(new("reference", s.Column), AnalyticsFilterOperator.Equals, s.Value, null)),
-            .. keys.Count == 0 ? Array.Empty<AnalyticsFilter>() : [new AnalyticsFilter(new("reference", mapping.KeyColumn), AnalyticsFilterOperator.In, null, keys)]],
+            .. keys.Count == 0 ? Array.Empty<AnalyticsFilter>() : [new AnalyticsFilter(new("reference", mapping.KeyColumn), AnalyticsFilterOperator.IsAnyOf, null, keys)]],
         Limit = limit
     };
 }

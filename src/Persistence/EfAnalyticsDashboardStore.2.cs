@@ -5,7 +5,7 @@ using Stingray.Analytics.Server.Persistence.Entities;
 
 namespace Stingray.Analytics.Server.Persistence;
 
-public sealed class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
+public sealed partial class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private AnalyticsDbContext _db;

@@ -5,7 +5,7 @@ using Stingray.Analytics.Contracts;
 
 namespace Stingray.Analytics.Server.Persistence;
 
-public sealed class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelStore
+public sealed partial class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelStore
 {
     /// <summary>
     /// Web defaults (camelCase names) are used for both writing and reading DefinitionJson.

@@ -132,6 +132,12 @@ public sealed partial class AnalyticsViewerService(IAnalyticsChartStore charts, 
         var query = ApplyDashboard(target.DashboardItemId, rendered.Query, state, request.State.Filters, filterId);
         return await analytics.GetFilterValuesAsync(new(query, target.Field, request.Search, request.Skip, request.Take), cancellationToken);
     }
+    /// <summary>
+    /// The chart a dashboard chart item stands for: its linked chart's id, or its own.
+    /// </summary>
+    private static AnalyticsChartDefinition ItemChart(AnalyticsDashboardItem item, AnalyticsDashboard dashboard) =>
+        new(item.ChartId ?? item.Id, item.Title, null, item.ChartKind!.Value, item.Query!, dashboard.CreatedAt, dashboard.UpdatedAt,
+            item.Presentation ?? new());
     private static List<AnalyticsDashboardChartQuery> ChartQueries(AnalyticsChartDefinition chart) =>
         [new(chart.Id, chart.Query)];
     private static List<AnalyticsDashboardChartQuery> DashboardQueries(AnalyticsDashboard dashboard) =>
