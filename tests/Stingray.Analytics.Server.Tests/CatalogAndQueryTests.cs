@@ -19,14 +19,14 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
         Limit = 100
     };
 
-    private Task<AnalyticsDataFrame> Query(AnalyticsQuery query) => _client.PostAsJsonAsync("/api/analytics/query", query).Result.Read<AnalyticsDataFrame>();
+    private Task<AnalyticsDataFrame> Query(AnalyticsQuery query) => _client.PostAsJsonAsync("/api/analytics/query", query).Read<AnalyticsDataFrame>();
 
     private static List<string> Column(AnalyticsDataFrame frame, int index = 0) => [.. frame.Rows.Select(row => ReferenceLabels.Raw(row[index]))];
 
     [Fact]
     public async Task CatalogListsTheHostTablesWithTheirColumnsAndRelationships()
     {
-        var catalog = await _client.GetAsync("/api/analytics/catalog").Result.Read<AnalyticsCatalog>();
+        var catalog = await _client.GetAsync("/api/analytics/catalog").Read<AnalyticsCatalog>();
 
         Assert.Equal(["public.customers", "public.orders", "public.statuses"], catalog.Tables.Select(table => table.Id.Key));
         var customers = catalog.Tables[0];
@@ -54,7 +54,7 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
         })));
         var client = narrowed.CreateClient();
         client.DefaultRequestHeaders.Add("X-User-Id", Guid.NewGuid().ToString());
-        var catalog = await client.GetAsync("/api/analytics/catalog").Result.Read<AnalyticsCatalog>();
+        var catalog = await client.GetAsync("/api/analytics/catalog").Read<AnalyticsCatalog>();
 
         Assert.Equal(["public.customers", "public.orders"], catalog.Tables.Select(table => table.Id.Key));
         Assert.DoesNotContain(catalog.Tables.SelectMany(table => table.Columns), column => column.Name is "full_name" or "amount");
@@ -64,7 +64,7 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
             services.Configure<AnalyticsOptions>(options => options.ExcludedSchemas.Add("public"))));
         client = excluded.CreateClient();
         client.DefaultRequestHeaders.Add("X-User-Id", Guid.NewGuid().ToString());
-        Assert.Empty((await client.GetAsync("/api/analytics/catalog").Result.Read<AnalyticsCatalog>()).Tables);
+        Assert.Empty((await client.GetAsync("/api/analytics/catalog").Read<AnalyticsCatalog>()).Tables);
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
     public async Task FilterValuesPageAndSearchWithoutCase()
     {
         async Task<AnalyticsFilterValuesPage> Page(string? search, int skip, int take) => await _client.PostAsJsonAsync("/api/analytics/filter-values",
-            new AnalyticsFilterValuesRequest(new AnalyticsQuery { Source = new(Customers, "c") }, new("c", "country_code"), search, skip, take)).Result.Read<AnalyticsFilterValuesPage>();
+            new AnalyticsFilterValuesRequest(new AnalyticsQuery { Source = new(Customers, "c") }, new("c", "country_code"), search, skip, take)).Read<AnalyticsFilterValuesPage>();
 
         var first = await Page(null, 0, 2);
         Assert.Equal(["DE", "FR"], first.Values.Select(value => value.Value));
@@ -115,7 +115,7 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
         Assert.False(last.HasMore);
         Assert.Equal(["us"], (await Page("US", 0, 10)).Values.Select(value => value.Value));
         Assert.Equal("Filter value paging requires skip 0–10000 and take 1–100.", await _client.PostAsJsonAsync("/api/analytics/filter-values",
-            new AnalyticsFilterValuesRequest(new AnalyticsQuery { Source = new(Customers, "c") }, new("c", "country_code"), null, 0, 101)).Result.Error());
+            new AnalyticsFilterValuesRequest(new AnalyticsQuery { Source = new(Customers, "c") }, new("c", "country_code"), null, 0, 101)).Error());
     }
 
     [Fact]
@@ -137,20 +137,20 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
         })
         {
             (await admin.PutAsJsonAsync("/api/analytics/reference-labels", Label(kind))).EnsureSuccessStatusCode();
-            var catalog = await _client.GetAsync("/api/analytics/catalog").Result.Read<AnalyticsCatalog>();
+            var catalog = await _client.GetAsync("/api/analytics/catalog").Read<AnalyticsCatalog>();
             Assert.Equal(kind, catalog.Tables.Single(table => table.Id == Orders).Columns.Single(column => column.Name == "status_code").ReferenceLabel!.Kind);
             Assert.Equal(english, (await Query(statusQuery)).Columns[0].ValueLabels!["2"]);
-            Assert.Equal(arabicLabel, (await arabic.PostAsJsonAsync("/api/analytics/query", statusQuery).Result.Read<AnalyticsDataFrame>()).Columns[0].ValueLabels!["2"]);
-            var values = await arabic.PostAsJsonAsync("/api/analytics/filter-values", valuesRequest).Result.Read<AnalyticsFilterValuesPage>();
+            Assert.Equal(arabicLabel, (await arabic.PostAsJsonAsync("/api/analytics/query", statusQuery).Read<AnalyticsDataFrame>()).Columns[0].ValueLabels!["2"]);
+            var values = await arabic.PostAsJsonAsync("/api/analytics/filter-values", valuesRequest).Read<AnalyticsFilterValuesPage>();
             Assert.Contains(new AnalyticsFilterValue("2", arabicLabel), values.Values);
         }
 
         Assert.Equal(204, (int)(await admin.DeleteAsync("/api/analytics/reference-labels/public/orders/status_code")).StatusCode);
         Assert.Null((await Query(statusQuery)).Columns[0].ValueLabels);
         Assert.Equal("The reference field is not available.", await admin.PutAsJsonAsync("/api/analytics/reference-labels",
-            Label(AnalyticsReferenceLabelKind.Lookup) with { SourceColumn = "missing" }).Result.Error());
+            Label(AnalyticsReferenceLabelKind.Lookup) with { SourceColumn = "missing" }).Error());
         Assert.Equal("Choose a primary key and scope any remaining primary-key columns.", await admin.PutAsJsonAsync("/api/analytics/reference-labels",
-            Label(AnalyticsReferenceLabelKind.Lookup) with { KeyColumn = "rank" }).Result.Error());
+            Label(AnalyticsReferenceLabelKind.Lookup) with { KeyColumn = "rank" }).Error());
         Assert.Equal(403, (int)(await _client.PutAsJsonAsync("/api/analytics/reference-labels", Label(AnalyticsReferenceLabelKind.Lookup))).StatusCode);
         Assert.Equal(403, (int)(await _client.DeleteAsync("/api/analytics/reference-labels/public/orders/status_code")).StatusCode);
     }
@@ -159,10 +159,10 @@ public sealed class CatalogAndQueryTests(ExampleHost host)
     public async Task UnknownTablesAndColumnsAnswerBadRequest()
     {
         Assert.Equal("Table 'public.nothing' is not available for analytics.",
-            await _client.PostAsJsonAsync("/api/analytics/query", new AnalyticsQuery { Source = new(new("public", "nothing"), "t") }).Result.Error());
+            await _client.PostAsJsonAsync("/api/analytics/query", new AnalyticsQuery { Source = new(new("public", "nothing"), "t") }).Error());
         Assert.Equal("Column 'missing' is not available on 'Orders'.",
-            await _client.PostAsJsonAsync("/api/analytics/query", OrdersQuery(new AnalyticsSelection(new("o", "missing"), Name: "M"))).Result.Error());
+            await _client.PostAsJsonAsync("/api/analytics/query", OrdersQuery(new AnalyticsSelection(new("o", "missing"), Name: "M"))).Error());
         Assert.Equal("'x' is not a valid value for 'Amount'.", await _client.PostAsJsonAsync("/api/analytics/query",
-            OrdersQuery(new AnalyticsSelection(new("o", "id"), Name: "Id")) with { Filters = [new(new("o", "amount"), AnalyticsFilterOperator.Equals, "x")] }).Result.Error());
+            OrdersQuery(new AnalyticsSelection(new("o", "id"), Name: "Id")) with { Filters = [new(new("o", "amount"), AnalyticsFilterOperator.Equals, "x")] }).Error());
     }
 }

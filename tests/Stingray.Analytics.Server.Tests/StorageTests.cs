@@ -27,7 +27,7 @@ public sealed class StorageTests(ExampleHost host)
             new(order, width, marginBefore, 0), new("#112233", 14, "bold", "Noto Sans", false), null);
 
     [Fact]
-    public async Task StorageIsMigratedOnStartAndAgainWithoutChange()
+    public void StorageIsMigratedOnStartAndAgainWithoutChange()
     {
         host.CreateClient();
         using (var again = host.WithWebHostBuilder(_ => { })) again.CreateClient();
@@ -83,21 +83,21 @@ public sealed class StorageTests(ExampleHost host)
         var owner = host.User(Guid.NewGuid());
         var created = await owner.PostAsJsonAsync("/api/analytics/charts", Chart("First"));
         Assert.Equal(201, (int)created.StatusCode);
-        var first = await created.Read<AnalyticsChartDefinition>();
+        var first = await Task.FromResult(created).Read<AnalyticsChartDefinition>();
         Assert.Equal($"/api/analytics/charts/{first.Id}", created.Headers.Location!.ToString());
-        var second = await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Second")).Result.Read<AnalyticsChartDefinition>();
+        var second = await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Second")).Read<AnalyticsChartDefinition>();
 
-        Assert.Equal([second.Id, first.Id], (await owner.GetAsync("/api/analytics/charts").Result.Read<List<AnalyticsChartSummary>>()).Select(chart => chart.Id));
+        Assert.Equal([second.Id, first.Id], (await owner.GetAsync("/api/analytics/charts").Read<List<AnalyticsChartSummary>>()).Select(chart => chart.Id));
         var updated = await owner.PutAsJsonAsync($"/api/analytics/charts/{first.Id}", new UpdateAnalyticsChartRequest(" Renamed ", "مخطط", AnalyticsChartKind.Pie, CountQuery,
-            new() { Drilldown = new(AnalyticsDrilldownMode.Dashboard) })).Result.Read<AnalyticsChartDefinition>();
+            new() { Drilldown = new(AnalyticsDrilldownMode.Dashboard) })).Read<AnalyticsChartDefinition>();
         Assert.Equal(("Renamed", "مخطط", AnalyticsChartKind.Pie), (updated.Name, updated.NameAr, updated.Kind));
-        var read = await owner.GetAsync($"/api/analytics/charts/{first.Id}").Result.Read<AnalyticsChartDefinition>();
+        var read = await owner.GetAsync($"/api/analytics/charts/{first.Id}").Read<AnalyticsChartDefinition>();
         Assert.Equal(AnalyticsDrilldownMode.Dashboard, read.Presentation.Drilldown!.Mode);
         Assert.Equal("Status", read.Query.Selections[0].Name);
 
         var other = host.User(Guid.NewGuid());
-        Assert.Empty(await other.GetAsync("/api/analytics/charts").Result.Read<List<AnalyticsChartSummary>>());
-        Assert.Equal("Chart not found.", await other.GetAsync($"/api/analytics/charts/{first.Id}").Result.Error(404));
+        Assert.Empty(await other.GetAsync("/api/analytics/charts").Read<List<AnalyticsChartSummary>>());
+        Assert.Equal("Chart not found.", await other.GetAsync($"/api/analytics/charts/{first.Id}").Error(404));
         Assert.Equal(404, (int)(await other.DeleteAsync($"/api/analytics/charts/{first.Id}")).StatusCode);
         Assert.Equal(204, (int)(await owner.DeleteAsync($"/api/analytics/charts/{first.Id}")).StatusCode);
         Assert.Equal(404, (int)(await owner.GetAsync($"/api/analytics/charts/{first.Id}")).StatusCode);
@@ -108,11 +108,11 @@ public sealed class StorageTests(ExampleHost host)
     public async Task InvalidChartsAnswerBadRequest()
     {
         var owner = host.User(Guid.NewGuid());
-        Assert.Equal("Chart name is required.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart(" ")).Result.Error());
-        Assert.Equal("Chart name cannot exceed 200 characters.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart(new string('n', 201))).Result.Error());
-        Assert.Equal("Chart type is not supported.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Kind") with { Kind = (AnalyticsChartKind)99 }).Result.Error());
+        Assert.Equal("Chart name is required.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart(" ")).Error());
+        Assert.Equal("Chart name cannot exceed 200 characters.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart(new string('n', 201))).Error());
+        Assert.Equal("Chart type is not supported.", await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Kind") with { Kind = (AnalyticsChartKind)99 }).Error());
         Assert.Equal("A chart query with at least one selected field is required.",
-            await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Empty", new AnalyticsQuery { Source = new(Orders, "o") })).Result.Error());
+            await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Empty", new AnalyticsQuery { Source = new(Orders, "o") })).Error());
     }
 
     [Fact]
@@ -120,9 +120,9 @@ public sealed class StorageTests(ExampleHost host)
     {
         var userId = Guid.NewGuid();
         var owner = host.User(userId);
-        var chart = await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Linked")).Result.Read<AnalyticsChartDefinition>();
-        var foreign = await host.User(Guid.NewGuid()).PostAsJsonAsync("/api/analytics/charts", Chart("Foreign")).Result.Read<AnalyticsChartDefinition>();
-        var dashboard = await owner.PostAsJsonAsync("/api/analytics/dashboards", new CreateAnalyticsDashboardRequest("Sales", null, true)).Result.Read<AnalyticsDashboard>();
+        var chart = await owner.PostAsJsonAsync("/api/analytics/charts", Chart("Linked")).Read<AnalyticsChartDefinition>();
+        var foreign = await host.User(Guid.NewGuid()).PostAsJsonAsync("/api/analytics/charts", Chart("Foreign")).Read<AnalyticsChartDefinition>();
+        var dashboard = await owner.PostAsJsonAsync("/api/analytics/dashboards", new CreateAnalyticsDashboardRequest("Sales", null, true)).Read<AnalyticsDashboard>();
         var (linked, own) = (Guid.NewGuid(), Guid.NewGuid());
         var update = new UpdateAnalyticsDashboardRequest("Sales", "مبيعات", false, [Item(linked, 9, chart.Id, CountQuery with { Limit = 5 }), Item(own, 3)],
         [
@@ -135,26 +135,26 @@ public sealed class StorageTests(ExampleHost host)
         (await owner.PutAsJsonAsync(url, update)).EnsureSuccessStatusCode();
         await owner.PutAsJsonAsync($"/api/analytics/charts/{chart.Id}", new UpdateAnalyticsChartRequest("Linked", null, AnalyticsChartKind.Line, CountQuery with { Limit = 42 }, null));
 
-        var read = await owner.GetAsync(url).Result.Read<AnalyticsDashboard>();
+        var read = await owner.GetAsync(url).Read<AnalyticsDashboard>();
         Assert.Equal([own, linked], read.Items.Select(item => item.Id));
         Assert.Equal([0, 1], read.Items.Select(item => item.Layout.Order));
         Assert.Equal((42, AnalyticsChartKind.Line), (read.Items[1].Query!.Limit, read.Items[1].ChartKind));
         Assert.Equal(2, read.Filters.Count);
-        Assert.Equal(2, Assert.Single(await owner.GetAsync("/api/analytics/dashboards").Result.Read<List<AnalyticsDashboardSummary>>()).ItemCount);
+        Assert.Equal(2, Assert.Single(await owner.GetAsync("/api/analytics/dashboards").Read<List<AnalyticsDashboardSummary>>()).ItemCount);
 
         Assert.Equal("A dashboard can only use charts owned by the current user.",
-            await owner.PutAsJsonAsync(url, update with { Items = [Item(linked, 0, foreign.Id), Item(own, 1)] }).Result.Error());
+            await owner.PutAsJsonAsync(url, update with { Items = [Item(linked, 0, foreign.Id), Item(own, 1)] }).Error());
         Assert.Equal("Dashboard item width and margins must fit within the 12-column grid.",
-            await owner.PutAsJsonAsync(url, update with { Items = [Item(linked, 0), Item(own, 1, width: 10, marginBefore: 3)] }).Result.Error());
+            await owner.PutAsJsonAsync(url, update with { Items = [Item(linked, 0), Item(own, 1, width: 10, marginBefore: 3)] }).Error());
 
-        var copy = await owner.PostAsJsonAsync($"{url}/duplicate", new DuplicateAnalyticsDashboardRequest("Copy", null, null)).Result.Read<AnalyticsDashboard>();
+        var copy = await owner.PostAsJsonAsync($"{url}/duplicate", new DuplicateAnalyticsDashboardRequest("Copy", null, null)).Read<AnalyticsDashboard>();
         Assert.Empty(copy.Items.Select(item => item.Id).Intersect([own, linked]));
         Assert.Equal(copy.Items[0].Id, Assert.Single(copy.Filters[1].Targets).DashboardItemId);
         Assert.Equal(read.Filters.Count, copy.Filters.Count);
         Assert.DoesNotContain(copy.Filters, filter => read.Filters.Any(saved => saved.Id == filter.Id));
 
         Assert.Equal(204, (int)(await owner.DeleteAsync($"/api/analytics/charts/{chart.Id}")).StatusCode);
-        var kept = (await owner.GetAsync(url).Result.Read<AnalyticsDashboard>()).Items[1];
+        var kept = (await owner.GetAsync(url).Read<AnalyticsDashboard>()).Items[1];
         Assert.Equal((linked, null, 5, AnalyticsChartKind.Table), (kept.Id, kept.ChartId, kept.Query!.Limit, kept.ChartKind));
         Assert.Equal(204, (int)(await owner.DeleteAsync(url)).StatusCode);
         Assert.Equal(404, (int)(await owner.GetAsync(url)).StatusCode);
