@@ -286,8 +286,8 @@ public static class AnalyticsEndpointRouteBuilderExtensions
             // Item.Query is non-null because chartItems holds only items that have a query.
             // Aliases match without regard to case. A target may name the chart's source table or
             // the right side of any of its joins.
-            var availableAliases = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { item.Query!.Source.Alias };
-            availableAliases.UnionWith(item.Query.Joins.Select(join => join.RightTable.Alias));
+            var availableAliases = new HashSet<string?>(StringComparer.OrdinalIgnoreCase) { item.Query!.Source?.Alias };
+            availableAliases.UnionWith(item.Query.Joins?.Select(join => join.RightTable.Alias) ?? []);
             if (!availableAliases.Contains(target.Field.TableAlias))
                 throw new AnalyticsValidationException("Dashboard filter mappings must reference a table used by their chart.");
         }

@@ -127,7 +127,7 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
 
         var fieldSql = FieldSql(request.Field.TableAlias, column.Name);
         // On SQL Server, text and ntext columns cannot be used with DISTINCT, ORDER BY or
-        // comparisons, so they are converted first. The same rule applies to the IN list in
+        // comparisons, so they are converted first. The same rule applies to the filters in
         // BuildFilter.
         var textSql = !_dialect.PostgreSql
             && column.DatabaseType.ToLowerInvariant() is "text" or "ntext" ? _dialect.Text(fieldSql, false) : fieldSql;
@@ -315,6 +315,13 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
         }
         var column = ResolveColumn(filter.Field, aliases);
         var expression = FieldSql(filter.Field.TableAlias, column.Name);
+        // SQL Server cannot compare text or ntext, so such a column is converted before any
+        // comparison.
+        if (!_dialect.PostgreSql
+            && column.DatabaseType.ToLowerInvariant() is "text" or "ntext")
+        {
+            expression = _dialect.Text(expression, false);
+        }
         if (filter.Operator == AnalyticsFilterOperator.IsNull)
         {
             // GUID columns are excluded from the empty-string test because comparing them with ''
@@ -339,11 +346,6 @@ internal sealed partial class AnalyticsQueryCompiler(AnalyticsCatalog catalog, A
             var parameterNames = filter.Values.Select(value => AddParameter(parameters,
                 ConvertFilterValue(value, column)));
             var inSql = filter.Operator == AnalyticsFilterOperator.IsAnyOf ? "IN" : "NOT IN";
-            if (!_dialect.PostgreSql
-                && column.DatabaseType.ToLowerInvariant() is "text" or "ntext")
-            {
-                expression = _dialect.Text(expression, false);
-            }
             return $"{expression} {inSql} ({string.Join(", ", parameterNames)})";
         }
         // Checked before the operator switch, so an unsupported operator with a null value reports

@@ -99,6 +99,9 @@ public sealed partial class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
             {
                 throw new AnalyticsValidationException("A dashboard can only use charts owned by the current user.");
             }
+            // Tracked charts are fixed up onto the new items, so ToContract below shows their
+            // definitions as GetAsync does.
+            await _db.AnalyticsChartDefinitions.Where(chart => chartIds.Contains(chart.Id)).LoadAsync(cancellationToken);
         }
 
         // Order is renumbered from zero by sorting on the requested Layout.Order. For example,
@@ -150,6 +153,10 @@ public sealed partial class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
             return null;
         }
 
+        // Tracked charts are fixed up onto the clones when they are added, as for UpdateAsync.
+        await _db.AnalyticsChartDefinitions
+            .Where(chart => existing.Items.Select(item => item.ChartDefinitionId).Contains(chart.Id))
+            .LoadAsync(cancellationToken);
         var duplicateId = Guid.NewGuid();
         // This maps each source item id to a new id. The same map is used for the cloned items and
         // for the filter targets, so the copied filters point at the copies.
@@ -286,7 +293,7 @@ public sealed partial class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
             .Select(filter => filter with
             {
                 Id = Guid.NewGuid(),
-                Targets = filter.Targets
+                Targets = (filter.Targets ?? [])
                     .Where(target => itemIdMap.ContainsKey(target.DashboardItemId))
                     .Select(target => target with { DashboardItemId = itemIdMap[target.DashboardItemId] })
                     .ToList()

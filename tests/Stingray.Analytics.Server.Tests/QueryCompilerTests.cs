@@ -9,7 +9,7 @@ public sealed class QueryCompilerTests
     private static readonly AnalyticsCatalog Catalog = new(
         [
             new(Orders, "Orders", [Column("id", "int", true), Column("customer_id", "int"), Column("ordered_at", "date")]),
-            new(Customers, "Customers", [Column("id", "int", true), Column("country_code", "nvarchar"), Column("external_id", "uniqueidentifier")])
+            new(Customers, "Customers", [Column("id", "int", true), Column("country_code", "nvarchar"), Column("external_id", "uniqueidentifier"), Column("notes", "ntext")])
         ],
         [new(Orders, "customer_id", Customers, "id")], 500, []);
 
@@ -45,6 +45,10 @@ public sealed class QueryCompilerTests
         Assert.Equal("SELECT TOP (11) [c].[country_code] AS [Country], COUNT_BIG(*) AS [Orders] FROM [sales].[orders] AS [o]\n"
             + "INNER JOIN [sales].[customers] AS [c] ON [o].[customer_id] = [c].[id] WHERE [o].[ordered_at] > @p0 "
             + "GROUP BY [c].[country_code] ORDER BY [Orders] DESC", sqlServer.Sql.ReplaceLineEndings("\n"));
+        Assert.Contains("WHERE CONVERT(nvarchar(max), [c].[notes]) = @p0 ", Compiler(false).Compile(CountPerCountry with
+        {
+            Filters = [new(new("c", "notes"), AnalyticsFilterOperator.Equals, "late")]
+        }).Sql);
     }
 
     [Fact]

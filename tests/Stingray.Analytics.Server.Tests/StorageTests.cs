@@ -126,13 +126,14 @@ public sealed class StorageTests(ExampleHost host)
         var (linked, own) = (Guid.NewGuid(), Guid.NewGuid());
         var update = new UpdateAnalyticsDashboardRequest("Sales", "مبيعات", false, [Item(linked, 9, chart.Id, CountQuery with { Limit = 5 }), Item(own, 3)],
         [
-            new(Guid.NewGuid(), "Status", null, AnalyticsDashboardFilterMode.Easy, "status_code", AnalyticsFieldType.Number, AnalyticsFilterOperator.Equals, [], null,
+            new(Guid.NewGuid(), "Status", null, AnalyticsDashboardFilterMode.Easy, "status_code", AnalyticsFieldType.Number, AnalyticsFilterOperator.Equals, null!, null,
                 AnalyticsFilterControlKind.Checklist, AnalyticsFilterPlacement.Main),
             new(Guid.NewGuid(), "Orders", null, AnalyticsDashboardFilterMode.Advanced, null, AnalyticsFieldType.Number, AnalyticsFilterOperator.GreaterThan,
                 [new(own, new("o", "id"))], null, AnalyticsFilterControlKind.Text, AnalyticsFilterPlacement.Regular)
         ]);
         var url = $"/api/analytics/dashboards/{dashboard.Id}";
-        (await owner.PutAsJsonAsync(url, update)).EnsureSuccessStatusCode();
+        var saved = await owner.PutAsJsonAsync(url, update).Read<AnalyticsDashboard>();
+        Assert.Equal((0, AnalyticsChartKind.Bar), (saved.Items[1].Query!.Limit, saved.Items[1].ChartKind));
         await owner.PutAsJsonAsync($"/api/analytics/charts/{chart.Id}", new UpdateAnalyticsChartRequest("Linked", null, AnalyticsChartKind.Line, CountQuery with { Limit = 42 }, null));
 
         var read = await owner.GetAsync(url).Read<AnalyticsDashboard>();
@@ -149,6 +150,7 @@ public sealed class StorageTests(ExampleHost host)
 
         var copy = await owner.PostAsJsonAsync($"{url}/duplicate", new DuplicateAnalyticsDashboardRequest("Copy", null, null)).Read<AnalyticsDashboard>();
         Assert.Empty(copy.Items.Select(item => item.Id).Intersect([own, linked]));
+        Assert.Equal((42, AnalyticsChartKind.Line), (copy.Items[1].Query!.Limit, copy.Items[1].ChartKind));
         Assert.Equal(copy.Items[0].Id, Assert.Single(copy.Filters[1].Targets).DashboardItemId);
         Assert.Equal(read.Filters.Count, copy.Filters.Count);
         Assert.DoesNotContain(copy.Filters, filter => read.Filters.Any(saved => saved.Id == filter.Id));
