@@ -137,7 +137,7 @@ public sealed partial class AnalyticsViewerService(IAnalyticsChartStore charts, 
     /// </summary>
     private static AnalyticsChartDefinition ItemChart(AnalyticsDashboardItem item, AnalyticsDashboard dashboard) =>
         new(item.ChartId ?? item.Id, item.Title, null, item.ChartKind!.Value, item.Query!, dashboard.CreatedAt, dashboard.UpdatedAt,
-            item.Presentation ?? new());
+            ViewerPresentation(item.Presentation));
     private static List<AnalyticsDashboardChartQuery> ChartQueries(AnalyticsChartDefinition chart) =>
         [new(chart.Id, chart.Query)];
     private static List<AnalyticsDashboardChartQuery> DashboardQueries(AnalyticsDashboard dashboard) =>
