@@ -13,24 +13,22 @@ public sealed class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelSto
     /// <summary>
     /// Web defaults (camelCase names) are used for both writing and reading DefinitionJson.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
-    private AnalyticsDbContext Db;
-
-
+    private AnalyticsDbContext _db;
 
     public EfAnalyticsReferenceLabelStore(AnalyticsDbContext db)
     {
-        Db = db;
+        _db = db;
     }
 
     public async Task<IReadOnlyList<AnalyticsReferenceLabel>> ListAsync(CancellationToken ct = default)
     {
-        var rows = await Db.AnalyticsReferenceLabels
+        var rows = await _db.AnalyticsReferenceLabels
             .AsNoTracking()
             .ToListAsync(ct);
 
-        return rows.Select(row => JsonSerializer.Deserialize<AnalyticsReferenceLabel>(row.DefinitionJson, Json)!).ToList();
+        return rows.Select(row => JsonSerializer.Deserialize<AnalyticsReferenceLabel>(row.DefinitionJson, JsonOptions)!).ToList();
     }
 
     public async Task SaveAsync(Guid userId, AnalyticsReferenceLabel mapping, CancellationToken ct = default)
@@ -49,12 +47,12 @@ public sealed class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelSto
                 SourceColumn = mapping.SourceColumn.ToUpperInvariant(),
                 CreatedBy = userId,
             };
-            Db.AnalyticsReferenceLabels.Add(row);
+            _db.AnalyticsReferenceLabels.Add(row);
         }
 
-        row.DefinitionJson = JsonSerializer.Serialize(mapping, Json);
+        row.DefinitionJson = JsonSerializer.Serialize(mapping, JsonOptions);
         row.UpdatedBy = userId;
-        await Db.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     public async Task DeleteAsync(AnalyticsTableRef table, string column, CancellationToken ct = default)
@@ -63,8 +61,8 @@ public sealed class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelSto
         if (row is null)
             return;
 
-        Db.AnalyticsReferenceLabels.Remove(row);
-        await Db.SaveChangesAsync(ct);
+        _db.AnalyticsReferenceLabels.Remove(row);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>
@@ -76,8 +74,7 @@ public sealed class EfAnalyticsReferenceLabelStore : IAnalyticsReferenceLabelSto
         string schema = table.Schema.ToUpperInvariant();
         string name = table.Name.ToUpperInvariant();
         string field = column.ToUpperInvariant();
-        return Db.AnalyticsReferenceLabels.Where(row =>
+        return _db.AnalyticsReferenceLabels.Where(row =>
             row.SourceSchema == schema && row.SourceTable == name && row.SourceColumn == field);
     }
-
 }
