@@ -8,10 +8,8 @@ namespace Stingray.Analytics.Server.Persistence;
 /// </summary>
 internal sealed class AnalyticsStorageInitializer(IServiceProvider services) : IHostedService
 {
-    private readonly IServiceProvider _services = services;
-
     public Task StartAsync(CancellationToken cancellationToken)
-        => _services.MigrateStingrayAnalyticsAsync(cancellationToken);
+        => services.MigrateStingrayAnalyticsAsync(cancellationToken);
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -7,9 +7,6 @@ using Stingray.Analytics.Core.DashboardFilters;
 /// <summary>Produces bounded drill-aware chart and dashboard data.</summary>
 public sealed partial class AnalyticsViewerService(IAnalyticsChartStore charts, IAnalyticsDashboardStore dashboards, IAnalyticsService analytics)
 {
-    private IAnalyticsChartStore charts = charts;
-    private IAnalyticsDashboardStore dashboards = dashboards;
-    private IAnalyticsService analytics = analytics;
     /// <summary>Loads the saved chart and describes how the viewer shows it.</summary>
     public async Task<AnalyticsChartView?> GetChartViewAsync(Guid userId, Guid chartId, CancellationToken cancellationToken = default)
     {
