@@ -449,10 +449,10 @@ public static class AnalyticsEndpointRouteBuilderExtensions
                     // Each presentation property is left out of viewer JSON when it still holds
                     // the value a fresh AnalyticsChartPresentation has. The defaults are read
                     // once, when this type's metadata is first built, and the closures keep them.
-                    var definition = new AnalyticsChartPresentation();
+                    var defaults = new AnalyticsChartPresentation();
                     foreach (var property in typeInfo.Properties)
                     {
-                        var defaultValue = property.Get!(definition);
+                        var defaultValue = property.Get!(defaults);
                         // Null options means plain default serializer settings, not ViewerJson.
                         // The default and the current value are turned into nodes the same way,
                         // and the comparison does not run this modifier again.
