@@ -93,18 +93,17 @@ public sealed class EfAnalyticsDashboardStore : IAnalyticsDashboardStore
         // If no item references a chart, the ownership query is skipped.
         if (chartIds.Count > 0)
         {
-            var ownedCount = await _db.AnalyticsChartDefinitions.CountAsync(
-                chart => chartIds.Contains(chart.Id) && chart.CreatedBy == userId,
-                cancellationToken);
+            // The owned charts are loaded into the context, so they are fixed up onto the new items
+            // and ToContract below shows their definitions as GetAsync does.
+            var ownedCount = (await _db.AnalyticsChartDefinitions
+                .Where(chart => chartIds.Contains(chart.Id) && chart.CreatedBy == userId)
+                .ToListAsync(cancellationToken)).Count;
             // A lower count means at least one id is missing or belongs to another user. The check
             // runs before anything is changed.
             if (ownedCount != chartIds.Count)
             {
                 throw new AnalyticsValidationException("A dashboard can only use charts owned by the current user.");
             }
-            // Tracked charts are fixed up onto the new items, so ToContract below shows their
-            // definitions as GetAsync does.
-            await _db.AnalyticsChartDefinitions.Where(chart => chartIds.Contains(chart.Id)).LoadAsync(cancellationToken);
         }
 
         // Order is renumbered from zero by sorting on the requested Layout.Order. For example,
