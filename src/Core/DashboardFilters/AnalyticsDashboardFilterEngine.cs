@@ -52,7 +52,7 @@ public static class AnalyticsDashboardFilterEngine
         {
             if (!selections.TryGetValue(filter.Id, out var selection) || selection is null
                 || !AnalyticsDashboardFilterSelectionHelper.IsActive(filter, selection)) continue;
-            foreach (var target in ResolveTargets(filter, current, catalog).Where(target => target.DashboardItemId == dashboardItemId))
+            foreach (var target in ResolveTargets(filter, [.. current.Where(chart => chart.DashboardItemId == dashboardItemId)], catalog))
             {
                 var kept = filter.Mode == AnalyticsDashboardFilterMode.Inherit
                     ? query.Filters.Where(own => !(SameField(own.Field, target.Field) && own.Operator == filter.Operator))
